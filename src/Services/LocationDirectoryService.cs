@@ -20,10 +20,10 @@ public sealed class LocationDirectoryService : IDisposable
     private AppPaths _paths;
     private LocationDirectoryCache? _cache;
 
-    public LocationDirectoryService(AppPaths paths)
+    public LocationDirectoryService(AppPaths paths, HttpClient? http = null)
     {
         _paths = paths;
-        _http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+        _http = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
         _cacheLock = new SemaphoreSlim(1, 1);
     }
 
