@@ -14,7 +14,6 @@ public sealed class RadioAgent : IDisposable
 {
     private static readonly TimeSpan HeartbeatInterval = TimeSpan.FromSeconds(30);
     private static readonly TimeSpan SyncInterval = TimeSpan.FromMinutes(5);
-    private const string PendingApprovalMessage = "merkez onayı bekleniyor";
     private readonly SettingsStore _store;
     private readonly RadioApiClient _api;
     private readonly MediaCache _cache;
@@ -96,16 +95,19 @@ public sealed class RadioAgent : IDisposable
         catch (OperationCanceledException) { return; }
         try
         {
-            await CycleAsync(forceSync, cancellationToken);
+            try
+            {
+                await CycleAsync(forceSync, cancellationToken);
+            }
+            catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.Unauthorized && _settings.DeviceToken is not null)
+            {
+                // The server no longer knows this device: drop the registration and register again now.
+                await ChangeSettingsAsync(settings => settings with { DeviceId = null, DeviceToken = null, BranchId = null });
+                Publish("Cihaz sunucuda bulunamadı; yeni kurulum kodu alınıyor");
+                Wake();
+            }
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { }
-        catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.Unauthorized && _settings.DeviceToken is not null)
-        {
-            // The server no longer knows this device: drop the registration and register again now.
-            await ChangeSettingsAsync(settings => settings with { DeviceId = null, DeviceToken = null, BranchId = null });
-            Publish("Cihaz sunucuda bulunamadı; yeni kurulum kodu alınıyor");
-            Wake();
-        }
         catch (Exception ex)
         {
             _paths.AppendLog($"Server round failed: {ex}");
@@ -151,7 +153,9 @@ public sealed class RadioAgent : IDisposable
 
         if (heartbeat.Status == "pending" || heartbeat.BranchId is null)
         {
-            Publish($"Cihaz kodu {_settings.DeviceId}: {PendingApprovalMessage}");
+            // The first round after approval syncs at once.
+            _nextSyncAt = 0;
+            Publish($"Cihaz kodu {_settings.DeviceId}: merkez onayı bekleniyor");
             return;
         }
         if (!heartbeat.BranchIsActive)
@@ -166,7 +170,7 @@ public sealed class RadioAgent : IDisposable
             _branchIsActive = true;
             if (_snapshot is not null) _audio.Start(_snapshot, _settings);
         }
-        if (forceSync || Environment.TickCount64 >= _nextSyncAt || _message.Contains(PendingApprovalMessage))
+        if (forceSync || Environment.TickCount64 >= _nextSyncAt)
             await SyncAsync(cancellationToken);
         else
             Publish("Sunucuya bağlı");
