@@ -44,6 +44,10 @@ public sealed class RadioAgent : IDisposable
     private long _nextSyncAt;
     private bool _branchIsActive = true;
     private string _message = "Başlatılıyor";
+    /// <summary>
+    /// The last sync's outcome, shown again on each heartbeat until the next sync.
+    /// </summary>
+    private string? _syncMessage;
 
     public RadioAgent(SettingsStore store, RadioApiClient api, MediaCache cache, AudioEngine audio,
         PrayerSilenceService silence, AppUpdateService updater, AppPaths paths)
@@ -173,7 +177,7 @@ public sealed class RadioAgent : IDisposable
         if (forceSync || Environment.TickCount64 >= _nextSyncAt)
             await SyncAsync(cancellationToken);
         else
-            Publish("Sunucuya bağlı");
+            Publish(_syncMessage ?? "Sunucuya bağlı");
     }
 
     private async Task SyncAsync(CancellationToken cancellationToken)
@@ -189,20 +193,21 @@ public sealed class RadioAgent : IDisposable
             _audio.UpdatePlaylist(snapshot, _settings);
             _cache.SetPlayingSnapshot(snapshot, _audio.CurrentItemPath);
             _lastSuccessfulSync = DateTimeOffset.Now;
-            Publish($"Eşitlendi: {snapshot.MusicItems.Count} müzik, {snapshot.AnnouncementItems.Count} anons");
+            Publish(_syncMessage = $"Eşitlendi: {snapshot.MusicItems.Count} müzik, {snapshot.AnnouncementItems.Count} anons");
         }
         catch (Exception ex) when (ex is not OperationCanceledException &&
             (ex as HttpRequestException)?.StatusCode != HttpStatusCode.Unauthorized)
         {
             _paths.AppendLog($"Sync failed: {ex}");
-            Publish($"Eşitleme başarısız; mevcut yayın sürüyor: {ex.Message}");
+            Publish(_syncMessage = $"Eşitleme başarısız; mevcut yayın sürüyor: {ex.Message}");
         }
     }
 
     private async Task<(string Status, string Message)> RunCommandAsync(RemoteCommand command, CancellationToken cancellationToken)
     {
         var payload = command.Payload ?? new Dictionary<string, JsonElement>();
-        int? commandBranchId = payload.GetValueOrDefault("branch_id") is { ValueKind: JsonValueKind.Number } branch ? branch.GetInt32() : null;
+        int? commandBranchId = payload.GetValueOrDefault("branch_id") is { ValueKind: JsonValueKind.Number } branch &&
+            branch.TryGetInt32(out var branchId) ? branchId : null;
         if (command.ExpiresAt is { } expiresAt && expiresAt <= DateTimeOffset.UtcNow)
             return ("refused", "Komutun süresi dolmuş.");
         if (!PrayerSchedulePolicy.CanApplyCommand(_settings.BranchId, commandBranchId, command.Type == "set_prayer_location"))
