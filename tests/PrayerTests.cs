@@ -38,6 +38,30 @@ public sealed class PrayerTests(StandInServers servers)
     }
 
     [Fact]
+    public async Task TheLoopRefreshesAgainAfterItsRefreshFaulted()
+    {
+        var clock = new FakeTimeProvider(new DateTimeOffset(2026, 3, 10, 6, 0, 0, TimeSpan.Zero));
+        await using var diyanet = await DiyanetStandIn.StartAsync(clock: clock);
+        var paths = StandInServers.NewPaths();
+        using var silence = new PrayerSilenceService(paths, new AudioEngine(paths), diyanet.CreateClient(), clock);
+        // A listener that fails twice makes the loop's first refresh end faulted.
+        var failuresLeft = 2;
+        silence.StatusChanged += status =>
+        {
+            if (status.Reason == "ready" && failuresLeft-- > 0) throw new InvalidOperationException("listener failed");
+        };
+
+        await silence.StartAsync(Kadikoy);
+        await StandInServers.Eventually(() => silence.Status.LastError == "listener failed" ? silence.Status : null);
+        var recovered = await StandInServers.Eventually(() =>
+        {
+            clock.Advance(TimeSpan.FromSeconds(30));
+            return silence.Status.LastError is null ? silence.Status : null;
+        });
+        Assert.Equal(("ready", false), (recovered.Reason, recovered.IsSilenced));
+    }
+
+    [Fact]
     public async Task StaysSilentWhenTheFetchFailsAndNoCacheExists()
     {
         var paths = StandInServers.NewPaths();

@@ -71,7 +71,7 @@ public static class PrayerSchedulePolicy
             ? schedule!.Moments.Select(moment => moment.LocalDateTime.Date).Distinct()
                 .Where(day => HasCompleteDay(schedule, day)).OrderBy(d => d).LastOrDefault()
             : null;
-        if (validUntil == default) validUntil = null;
+        if (validUntil == default(DateTime)) validUntil = null;
         PrayerSilenceStatus Make(bool silenced, string message, string reason) => new(
             silenced, message, ready, schedule?.Source, validUntil, lastError,
             lastRefreshAt, reason, clockOffsetSeconds);

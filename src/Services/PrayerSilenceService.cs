@@ -76,8 +76,8 @@ public sealed class PrayerSilenceService : IDisposable
         var refresh = _refreshTask;
         if (refresh is null || refresh.IsCompleted)
         {
-            _refreshTask = refresh = RefreshCoreAsync(cancellationToken);
-            return refresh;
+            _refreshTask = refresh = RefreshCoreAsync(CancellationToken.None);
+            return refresh.WaitAsync(cancellationToken);
         }
         return _refreshTask.WaitAsync(cancellationToken);
     }
@@ -143,9 +143,9 @@ public sealed class PrayerSilenceService : IDisposable
             {
                 if (refresh is { IsCompleted: true })
                 {
-                    // After success the next refresh comes in 6 hours, after failure in 1 minute,
-                    // measured on the monotonic timestamp.
-                    var delay = await refresh ? TimeSpan.FromHours(6) : TimeSpan.FromMinutes(1);
+                    // After success the next refresh comes in 6 hours, after failure (a cancelled or
+                    // faulted refresh too) in 1 minute, measured on the monotonic timestamp.
+                    var delay = refresh.IsCompletedSuccessfully && await refresh ? TimeSpan.FromHours(6) : TimeSpan.FromMinutes(1);
                     nextRefreshTimestamp = _clock.GetTimestamp() +
                         (long)(delay.TotalSeconds * _clock.TimestampFrequency);
                     refresh = null;
