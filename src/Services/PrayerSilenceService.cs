@@ -75,11 +75,8 @@ public sealed class PrayerSilenceService : IDisposable
     {
         var refresh = _refreshTask;
         if (refresh is null || refresh.IsCompleted)
-        {
             _refreshTask = refresh = RefreshCoreAsync(CancellationToken.None);
-            return refresh.WaitAsync(cancellationToken);
-        }
-        return _refreshTask.WaitAsync(cancellationToken);
+        return refresh.WaitAsync(cancellationToken);
     }
     private async Task<bool> RefreshCoreAsync(CancellationToken cancellationToken)
     {
