@@ -1,40 +1,12 @@
 using System;
-
 using System.Reflection;
-
 using System.Threading;
-
 using System.Threading.Tasks;
-
-
-
-using System.Net.Http.Json;
-
 using System.Windows;
-
 using System.Windows.Controls;
-
 using System.Windows.Forms;
-
 using System.Windows.Media;
-
-using System.Text.Json;
-
 using System.Drawing;
-
-using System.Text.Json.Serialization;
-
-using System.IO;
-
-using System.ComponentModel;
-
-using System.Runtime.InteropServices;
-
-using System.Windows.Media.Animation;
-
-using System.Security.Cryptography;
-
-
 
 namespace SelriRix.Radio {
     public partial class MainWindow : Window {
