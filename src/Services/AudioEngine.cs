@@ -290,8 +290,8 @@ public sealed class AudioEngine : IDisposable, IPrayerAudio
                 // Two limits apply. The position must move within 45 s of wall time, and the
                 // unpaused ticks may add up to at most watchdogLimit. For example, DurationMs
                 // 180000 allows 240 s, and an unknown duration allows 24 h.
-                long watchdogStopped = System.Diagnostics.Stopwatch.GetTimestamp();
-                TimeSpan stalledFor = TimeSpan.Zero;
+                long lastProgressTimestamp = System.Diagnostics.Stopwatch.GetTimestamp();
+                TimeSpan playedFor = TimeSpan.Zero;
                 TimeSpan watchdogLimit = item.DurationMs is > 0 ? TimeSpan.FromMilliseconds(item.DurationMs.Value) + TimeSpan.FromSeconds(60) : TimeSpan.FromHours(24);
                 while (!completion.Task.IsCompleted)
                 {
@@ -306,18 +306,18 @@ public sealed class AudioEngine : IDisposable, IPrayerAudio
                     {
                         // While paused, the stall clock restarts and no ticks are added, so a long
                         // pause never trips the watchdog.
-                        watchdogStopped = System.Diagnostics.Stopwatch.GetTimestamp();
+                        lastProgressTimestamp = System.Diagnostics.Stopwatch.GetTimestamp();
                         continue;
                     }
                     // Adds the nominal tick length, not the measured time.
-                    stalledFor += TimeSpan.FromSeconds(2);
+                    playedFor += TimeSpan.FromSeconds(2);
                     TimeSpan position = _player.Position;
                     if (position != previousWatchdogPosition)
                     {
                         previousWatchdogPosition = position;
-                        watchdogStopped = System.Diagnostics.Stopwatch.GetTimestamp();
+                        lastProgressTimestamp = System.Diagnostics.Stopwatch.GetTimestamp();
                     }
-                    if (System.Diagnostics.Stopwatch.GetElapsedTime(watchdogStopped) <= TimeSpan.FromSeconds(45) && stalledFor <= watchdogLimit)
+                    if (System.Diagnostics.Stopwatch.GetElapsedTime(lastProgressTimestamp) <= TimeSpan.FromSeconds(45) && playedFor <= watchdogLimit)
                     {
                         continue;
                     }

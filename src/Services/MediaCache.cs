@@ -91,11 +91,11 @@ public sealed class MediaCache
         try
         {
             var current = await LoadActiveAsync(cancellationToken);
-            var backup = await AtomicJsonStore.ReadAsync<CachedRadioSnapshot>(_paths.Snapshot, cancellationToken);
+            var stored = await AtomicJsonStore.ReadAsync<CachedRadioSnapshot>(_paths.Snapshot, cancellationToken);
             // Recorded sizes from the stored snapshot, keyed by full path. ReadCachedItem uses
             // them to reject cached files whose size changed.
-            _knownItems = (backup?.MusicItems ?? Array.Empty<CachedAudioItem>())
-                .Concat(backup?.AnnouncementItems ?? Array.Empty<CachedAudioItem>())
+            _knownItems = (stored?.MusicItems ?? Array.Empty<CachedAudioItem>())
+                .Concat(stored?.AnnouncementItems ?? Array.Empty<CachedAudioItem>())
                 .GroupBy(item => Path.GetFullPath(item.LocalPath), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
             var music = await CacheItemsAsync(playback.MusicItems, cancellationToken);
