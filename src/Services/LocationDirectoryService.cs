@@ -53,7 +53,7 @@ public sealed class LocationDirectoryService : IDisposable
                 _cache = new LocationDirectoryCache(
                     provinces.OrderBy(item => item.Name, StringComparer.CurrentCultureIgnoreCase).ToArray(),
                     _cache?.DistrictsByProvince ?? new Dictionary<int, IReadOnlyList<string>>(),
-                    2);
+                    PrayerSchedulePolicy.Version);
                 await SaveCacheAsync(cancellationToken);
             }
         }
@@ -105,7 +105,7 @@ public sealed class LocationDirectoryService : IDisposable
                 _cache = new LocationDirectoryCache(
                     _cache?.Provinces ?? Array.Empty<LocationRow>(),
                     districtMap,
-                    2);
+                    PrayerSchedulePolicy.Version);
                 await SaveCacheAsync(cancellationToken);
             }
         }
@@ -141,10 +141,9 @@ public sealed class LocationDirectoryService : IDisposable
                 // Unreadable files are logged and treated as absent.
                 _paths.AppendLog($"Location directory cache could not be read: {exception}");
             }
-            // A stored file with any policy version other than 2 is discarded. The empty
-            // replacement carries version 0 and is saved only after a successful fetch stamps it
-            // 2.
-            _cache = stored is null || stored.PolicyVersion != 2
+            // A stored file with any other policy version is discarded. The empty replacement
+            // carries version 0 and is saved only after a successful fetch stamps the current one.
+            _cache = stored is null || stored.PolicyVersion != PrayerSchedulePolicy.Version
                 ? new LocationDirectoryCache(
                     Array.Empty<LocationRow>(),
                     new Dictionary<int, IReadOnlyList<string>>(),
@@ -152,7 +151,7 @@ public sealed class LocationDirectoryService : IDisposable
                 : new LocationDirectoryCache(
                     stored.Provinces ?? Array.Empty<LocationRow>(),
                     stored.DistrictsByProvince ?? new Dictionary<int, IReadOnlyList<string>>(),
-                    2);
+                    PrayerSchedulePolicy.Version);
         }
         finally
         {
